@@ -89,16 +89,16 @@ namespace QRLib
             
             ArcEnum = new Dictionary<ZipType, byte>()
                                {
-                    {ZipType.Gzip, 0},
-                    {ZipType.NoZip, 2},
-                    {ZipType.Zlib, 3}
+                    {ZipType.GZip, 0},
+                    {ZipType.Encode, 2},
+                    {ZipType.EncodeGZip, 3}
                                };
             
             ArcDict = new Dictionary<ZipType, iZipApi>()
                         {
-                            {ZipType.Gzip, new GZip.GZipArc(Encoder2.GetEncoding(), false)},
-                            {ZipType.NoZip, new Encoder2()},
-                            {ZipType.Zlib, new Encoder.EncoderGZip()}
+                            {ZipType.GZip, new GZip.GZipArc(Encoder2.GetEncoding(), false)},
+                            {ZipType.Encode, new Encoder2()},
+                            {ZipType.EncodeGZip, new Encoder.EncoderGZip()}
                         };
 
             __eclRanges = new List<EclRanges>();
@@ -172,7 +172,7 @@ namespace QRLib
             encodedData = data;
             int minLengt = encodedData.Length;
             var str = encodedData;
-            var retV = ZipType.NoZip;
+            var retV = ZipType.Encode;
 
             foreach (var arc in ArcDict)
             {
@@ -194,7 +194,7 @@ namespace QRLib
 
         protected bool checkIsInSizeInEcl(QrCodeInfo qrCodeData, EclRanges eclRange, int[] sizes)
         {
-            int fakePrefixLength = new QrCodePrefix(qrCodeData, ZipType.Zlib, 0, 0).ToString().Length;
+            int fakePrefixLength = new QrCodePrefix(qrCodeData, ZipType.EncodeGZip, 0, 0).ToString().Length;
             int currentData = qrCodeData.Data.Length;
             foreach(var size in sizes)
             {

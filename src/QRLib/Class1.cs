@@ -17,7 +17,6 @@ using System.Diagnostics;
 using Encoder.Extension;
 using Contracts;
 using GZip;
-using Encoder.ObjectModel;
 using Zip;
 
 
@@ -58,7 +57,7 @@ namespace QRLib
 
         public static List<CompatibleVersion> СompatibleVersionList = new List<CompatibleVersion>()
         {
-            new CompatibleVersion(new Version(1,0,0,1),new Version(1,0,0,0)), 
+            new CompatibleVersion(new System.Version(1,0,0,1),new System.Version(1,0,0,0)), 
         };
 
         public static Dictionary<ZipType, byte> ArcEnum = new Dictionary<ZipType, byte>()

@@ -1,6 +1,6 @@
 using Encoder.Extension;
 using Encoder.QrEncoder.Encoder;
-using Fenvovia.Contracts;
+using Contracts;
 using QRLib.Data;
 using System;
 using System.Collections.Generic;
@@ -48,7 +48,7 @@ namespace QRLib
             List<byte[]> lst = new List<byte[]>();
             byte[] qr;
             string data;
-            Fenvovia.Contracts.ZipType arc;
+            Contracts.ZipType arc;
             if (!checkIsInSize(qrCodeData, out data, out arc))
             {
                 throw new InvalidOperationException("Данные превышают размер, допустимый для упаковки в 2 QR-кода");
@@ -57,15 +57,15 @@ namespace QRLib
             EclRanges eclRanges = null;
             QrCodeInfo newInfo = qrCodeData.Clone();
             newInfo.Data = data;
-            Fenvovia.Contracts.ZipType? newArc = null;
+            Contracts.ZipType? newArc = null;
 
             if (_reserve!=null)
             {
-                for (int j = 0; j <= ReserveData.MAXINDEX_NO; j++)
+                for (int j = 0; j <= ReserveData.MAX_PRIORITY; j++)
                 {
                     QrCodeInfo qrCodeData2 = qrCodeData.Clone();
                     XElement xMain = XElement.Parse(qrCodeData2.Data);
-                    bool has_r = xMain.Element(ReserveData.RESERVE_ROOT_ELEM) != null;
+                    bool has_r = xMain.Element(ReserveData.ROOT_ELEMENT_NAME) != null;
                     XElement rs = _reserve.GetXElement(j);
                     xMain.Add(rs);
                     qrCodeData2.Data = xMain.ToString();
@@ -79,7 +79,7 @@ namespace QRLib
 
                     if(has_r)
                     {
-                        throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.RESERVE_ROOT_ELEM));
+                        throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.ROOT_ELEMENT_NAME));
                     }
                     newInfo = qrCodeData2;
                     newArc = arc;
@@ -132,7 +132,7 @@ namespace QRLib
         {
             List<byte[]> lst = new List<byte[]>();
             string data;
-            Fenvovia.Contracts.ZipType arc;
+            Contracts.ZipType arc;
             bool needReserve = false;
             if (!checkIsInSize(qrCodeData, out data, out arc))
             {
@@ -149,7 +149,7 @@ namespace QRLib
 
             QrCodeInfo newInfo = qrCodeData.Clone();
             newInfo.Data = data;
-            Fenvovia.Contracts.ZipType newArc = arc;
+            Contracts.ZipType newArc = arc;
             EclRanges eclRanges = checkIsInSize(newInfo, new int[] { MTConsts.OTHER_PAGE_QR_SIZE_1, MTConsts.OTHER_PAGE_QR_SIZE_2 });
             ErrorCorrectionLevelExternal[] exceptEcl = new ErrorCorrectionLevelExternal[] { ErrorCorrectionLevelExternal.L };
             if (_reserve != null && eclRanges.ErrCorrLevel!=ErrorCorrectionLevelExternal.L)
@@ -161,13 +161,13 @@ namespace QRLib
                 {
                     QrCodeInfo qrCodeData2 = qrCodeData.Clone();
                     XElement xMain = XElement.Parse(qrCodeData2.Data);
-                    if (xMain.Element(ReserveData.RESERVE_ROOT_ELEM) != null)
+                    if (xMain.Element(ReserveData.ROOT_ELEMENT_NAME) != null)
                     {
-                        throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.RESERVE_ROOT_ELEM));
+                        throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.ROOT_ELEMENT_NAME));
                     }
 
                     int tryIndex = ReserveData.LastStoredPropertyIndex + 1;
-                    if (tryIndex > ReserveData.MAXINDEX_NO) tryIndex = 0;
+                    if (tryIndex > ReserveData.MAX_PRIORITY) tryIndex = 0;
                     if (!triedIndcies.Contains(tryIndex))
                     {
                         triedIndcies.Add(tryIndex);
@@ -222,7 +222,7 @@ namespace QRLib
         {
             List<byte[]> lst = new List<byte[]>();
             string data;
-            Fenvovia.Contracts.ZipType arc;
+            Contracts.ZipType arc;
             
             if (!checkIsInSize(qrCodeData, out data, out arc))
             {
@@ -266,13 +266,13 @@ namespace QRLib
                         {
                             QrCodeInfo qrCodeData2 = qrCodeData.Clone();
                             XElement xMain = XElement.Parse(qrCodeData2.Data);
-                            if (xMain.Element(ReserveData.RESERVE_ROOT_ELEM) != null)
+                            if (xMain.Element(ReserveData.ROOT_ELEMENT_NAME) != null)
                             {
-                                throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.RESERVE_ROOT_ELEM));
+                                throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.ROOT_ELEMENT_NAME));
                             }
 
                             int tryIndex = ReserveData.LastStoredPropertyIndex + 1;
-                            if (tryIndex > ReserveData.MAXINDEX_NO) tryIndex = 0;
+                            if (tryIndex > ReserveData.MAX_PRIORITY) tryIndex = 0;
                             if (!triedIndcies.Contains(tryIndex))
                             {
                                 triedIndcies.Add(tryIndex);
@@ -341,13 +341,13 @@ namespace QRLib
                             {
                                 QrCodeInfo qrCodeData2 = qrCodeData.Clone();
                                 XElement xMain = XElement.Parse(qrCodeData2.Data);
-                                if (xMain.Element(ReserveData.RESERVE_ROOT_ELEM) != null)
+                                if (xMain.Element(ReserveData.ROOT_ELEMENT_NAME) != null)
                                 {
-                                    throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.RESERVE_ROOT_ELEM));
+                                    throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.ROOT_ELEMENT_NAME));
                                 }
 
                                 int tryIndex = ReserveData.LastStoredPropertyIndex + 1;
-                                if (tryIndex > ReserveData.MAXINDEX_NO) tryIndex = 0;
+                                if (tryIndex > ReserveData.MAX_PRIORITY) tryIndex = 0;
                                 if (!triedIndcies.Contains(tryIndex))
                                 {
                                     triedIndcies.Add(tryIndex);
@@ -481,7 +481,7 @@ namespace QRLib
             {
                 QrCodeInfo newQrInfo = QrCodePrefix.UnzipMany(container.QrCodePrefixList.ToArray());
                 XElement xNewQr = XElement.Parse(newQrInfo.Data);
-                XElement rNewQr = xNewQr.Element(ReserveData.RESERVE_ROOT_ELEM);
+                XElement rNewQr = xNewQr.Element(ReserveData.ROOT_ELEMENT_NAME);
                 if (rNewQr!=null)
                 {
                     container.ReserveData = new ReserveData(rNewQr);

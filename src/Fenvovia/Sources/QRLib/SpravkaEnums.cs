@@ -16,6 +16,7 @@ namespace QRLib
         L, //7% correction
         M, //15% correction
         Q, //25% correction
-        H //30% correction
+        H, //30% correction
+        None
     }
 }

@@ -524,10 +524,10 @@ namespace QRLib.Data
 
         public QrCodeInfo GetQrString(QrCodeInfo mainQrCodeInfo, byte matrixSize, out Contracts.ZipType arc, out EclRanges ranges)
         {
-            arc = Contracts.ZipType.Arc;
+            arc = Contracts.ZipType.GZip;
             ranges = _eclRanges.First();
             QrCodeInfo res = null;
-            foreach (var eclRange in _eclRanges.Where(a => a.ErrCorrLevel != ECL.None).ToList())
+            foreach (var eclRange in _eclRanges.Where(a => a.ErrCorrLevel != ErrorCorrectionLevelExternal.None).ToList())
             {
                 var newRes = getQrString(mainQrCodeInfo, eclRange, matrixSize, out arc);
                 if (newRes == null)
@@ -542,7 +542,7 @@ namespace QRLib.Data
         {
             var range = eclRange.RangeList.Single(a => a.MatrixSize == matrixSize); //Доступный диапазон для конкретной матрицы
             QrCodeInfo res = null;
-            arc = Contracts.ZipType.ArcHigh;
+            arc = Contracts.ZipType.EncodeGZip;
             QrCodeInfo curQrCode = mainQrCodeInfo.Clone();
             foreach (var priority in _priority.Values)
             {
