@@ -26,6 +26,22 @@ namespace QRLib.Tests
         }
 
         [Fact]
+        public void TitlePageWithReserveRoundTrip()
+        {
+            var info = new QrCodeInfo(TITLE_XML, 0, 1, 1, 3, "4510123456", null, false, new DateTime(2026, 12, 1, 10, 0, 0));
+
+            var scanned = QrScanner.ScanAll(new FirstPageQrCodes(TestData.Reserve()).GetQrCodes(info));
+            var reservePrefix = QrCodePrefix.Parse(scanned[0]);
+            var parsed = new FirstPageQrCodes().Parse(scanned);
+
+            Assert.Equal(3, scanned.Length);
+            Assert.Equal(0, reservePrefix.Number);
+            Assert.Equal(1, reservePrefix.Count);
+            Assert.Equal(TITLE_XML, parsed.QrCodeInfo.Data);
+            TestData.AssertReserve(parsed.ReserveData);
+        }
+
+        [Fact]
         public void GetQrCodesRejectsWhatCannotBePacked()
         {
             var page = new FirstPageQrCodes();

@@ -1,5 +1,7 @@
 using System;
 using System.Text;
+using QRLib.Data;
+using Xunit;
 
 namespace QRLib.Tests
 {
@@ -17,6 +19,34 @@ namespace QRLib.Tests
                 text.Append((char)('а' + random.Next(32)));
             }
             return "<Страница><Текст>" + text + "</Текст></Страница>";
+        }
+
+        public static ReserveData Reserve()
+        {
+            return new ReserveData
+            {
+                SpecificType = DocSpecificEnumType.Main,
+                Fio = "Иванов Иван Иванович",
+                Birthday = new DateTime(1980, 1, 15),
+                PassportData = "4510 123456 выдан ОВД Тверского района г. Москвы",
+                PassportIssueDate = new DateTime(2005, 3, 1),
+                Address = "г. Москва, ул. Тверская, д. 1, кв. 2",
+                Snils = "123-456-789 01"
+            };
+        }
+
+        /// <summary>
+        /// Свойства читают то, что записал <see cref="Reserve"/>
+        /// </summary>
+        public static void AssertReserve(ReserveData actual)
+        {
+            Assert.Equal(DocSpecificEnumType.Main, actual.SpecificType);
+            Assert.Equal("Иванов Иван Иванович", actual.Fio);
+            Assert.Equal(new DateTime(1980, 1, 15), actual.Birthday);
+            Assert.Equal("4510 123456 выдан ОВД Тверского района г. Москвы", actual.PassportData);
+            Assert.Equal(new DateTime(2005, 3, 1), actual.PassportIssueDate);
+            Assert.Equal("г. Москва, ул. Тверская, д. 1, кв. 2", actual.Address);
+            Assert.Equal("123-456-789 01", actual.Snils);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace QRLib.Data
         /// <summary>
         /// Допустимый формат даты
         /// </summary>
-        public const string DATETIME_FORMAT = "yyyy-MM-dd hh:mm:ss";
+        public const string DATETIME_FORMAT = "yyyy-MM-dd HH:mm:ss";
 
         /// <summary>
         /// Максимально допустимый приоритет
