@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using Encoder;
 using QRLib.Data;
 using Xunit;
 
@@ -19,6 +22,14 @@ namespace QRLib.Tests
                 text.Append((char)('а' + random.Next(32)));
             }
             return "<Страница><Текст>" + text + "</Текст></Страница>";
+        }
+
+        /// <summary>
+        /// Пакеты сжатых данных, как их отдает сканер: строки windows-1251 в байтах
+        /// </summary>
+        public static byte[][] ScanPackets(IEnumerable<byte[]> images)
+        {
+            return QrScanner.ScanAll(images).Select(s => EncodeHelper.GetEncoding().GetBytes(s)).ToArray();
         }
 
         public static ReserveData Reserve()
