@@ -57,12 +57,13 @@ namespace QrDemo
         }
 
         /// <summary>
-        /// Читает qr-код из файла, как сканер: строка windows-1251
+        /// Читает qr-код из файла, как сканер: строка windows-1251; изображение - только код, как его пишет библиотека
         /// </summary>
         private static string scan(string file)
         {
             var reader = new BarcodeReader();
             reader.Options.CharacterSet = "windows-1251";
+            reader.Options.PureBarcode = true;
             using (var bitmap = new Bitmap(file))
             {
                 var result = reader.Decode(bitmap);
