@@ -89,7 +89,7 @@ namespace QRLib
 
         public QrUtils(bool isUseBase64Encoding)
         {
-            _isUseBase64Encoding = false;
+            _isUseBase64Encoding = isUseBase64Encoding;
         }
 
         public QrUtils(){}

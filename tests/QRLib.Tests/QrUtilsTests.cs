@@ -99,6 +99,20 @@ namespace QRLib.Tests
         }
 
         [Fact]
+        public void ZipCompressedPacketsInBase64RoundTrip()
+        {
+            var utils = new QrUtils(true);
+            var text = TestData.RandomXml(600);
+            ErrorCorrectionLevelExternal ecl;
+            int uniqCount, compressedSize;
+
+            var packets = TestData.ScanPackets(utils.GetZipCompressedQrCodes(text, Guid.NewGuid(), 4, out ecl, out uniqCount, out compressedSize));
+
+            Assert.All(packets, p => Assert.Matches("^[A-Za-z0-9+/=]+$", Encoding.ASCII.GetString(p, 40, p.Length - 40)));
+            Assert.Equal(text, utils.UnzipQrCodes(packets));
+        }
+
+        [Fact]
         public void ZipCompressedPacketsAreChecked()
         {
             var utils = new QrUtils();
