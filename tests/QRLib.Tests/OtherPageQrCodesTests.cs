@@ -20,7 +20,8 @@ namespace QRLib.Tests
         public void OtherPageRoundTrip()
         {
             var images = new OtherPageQrCodes().GetQrCodes(pageInfo(PAGE_XML)).ToList();
-            var parsed = new OtherPageQrCodes().Parse(QrScanner.ScanAll(images)).QrCodeInfo;
+            var scanned = QrScanner.ScanAll(images);
+            var parsed = new OtherPageQrCodes().Parse(scanned).QrCodeInfo;
 
             Assert.Equal(2, images.Count);
             Assert.Same(images[0], images[1]);
@@ -31,6 +32,7 @@ namespace QRLib.Tests
             Assert.Equal(9, parsed.PageCountInDocument);
             Assert.True(parsed.IsSpecific);
             Assert.Equal(new DateTime(2026, 12, 2, 9, 30, 0), parsed.TimeMark);
+            Assert.Equal(2, QrCodePrefix.Parse(scanned[0]).QrCodeData.Clone().PageNumberInSection);
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace QRLib.Data
 		{
 			return new QrCodeInfo()
 			{
-				Data = Data.Clone() as string,
+				Data = this.Data,
 				PageCountInDocument = this.PageCountInDocument,
 				PageCountInSection = this.PageCountInSection,
 				PageNumberInSection = this.PageNumberInSection,
