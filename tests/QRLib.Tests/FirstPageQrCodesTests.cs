@@ -42,6 +42,18 @@ namespace QRLib.Tests
         }
 
         [Fact]
+        public void ReserveCodeNamesTheArchiverOfItsData()
+        {
+            var reserve = TestData.Reserve();
+            reserve.Fio = TestData.Noise(250);
+            var info = new QrCodeInfo(TITLE_XML, 0, 1, 1, 3, "4510123456", null, false, new DateTime(2026, 12, 1, 10, 0, 0));
+
+            var reserveCode = QrCodePrefix.Parse(QrScanner.Scan(new FirstPageQrCodes(reserve).GetQrCodes(info).First()));
+
+            Assert.StartsWith("<r>", reserveCode.UnzipNoPrefixData().Data);
+        }
+
+        [Fact]
         public void GetQrCodesRejectsWhatCannotBePacked()
         {
             var page = new FirstPageQrCodes();

@@ -75,6 +75,21 @@ namespace QRLib.Tests
             TestData.AssertReserve(gathered);
         }
 
+        /// <summary>
+        /// Текст страницы не сжимается: резерв добавляется, пока помещается, а префикс называет архиватор, которым упакованы данные
+        /// </summary>
+        [Theory]
+        [InlineData(365)] // один qr-код
+        [InlineData(740)] // два qr-кода
+        public void ReserveAttemptsKeepTheArchiverOfTheData(int length)
+        {
+            var info = new QrCodeInfo("<Страница><Текст>" + TestData.Noise(length) + "</Текст></Страница>", 1, 2, 5, 9, "4510123456", null, true, new DateTime(2026, 12, 4).AddMinutes(length));
+            var scanned = QrScanner.ScanAll(new OtherPageQrCodes(TestData.Reserve()).GetQrCodes(info));
+            var parts = scanned.Select(QrCodePrefix.Parse).GroupBy(p => p.Number).Select(g => g.First()).ToList();
+
+            Assert.StartsWith("<Страница>", parts[0].ArcItem.UnzipString(string.Concat(parts.Select(p => p.NoPrefixData))));
+        }
+
         [Fact]
         public void ParseRejectsMissingAndMixedCodes()
         {

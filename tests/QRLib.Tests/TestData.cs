@@ -25,6 +25,18 @@ namespace QRLib.Tests
         }
 
         /// <summary>
+        /// Текст заданной длины из всех печатных символов windows-1251, кроме разметки XML: не сжимается,
+        /// короче всего его оставляет кодирование по словарю
+        /// </summary>
+        public static string Noise(int length)
+        {
+            var bytes = Enumerable.Range(0x21, 0xDF).Where(b => b != '<' && b != '>' && b != '&' && b != 0x7F && b != 0x98);
+            var symbols = EncodeHelper.GetEncoding().GetChars(bytes.Select(b => (byte)b).ToArray());
+            var random = new Random(length);
+            return new string(Enumerable.Range(0, length).Select(i => symbols[random.Next(symbols.Length)]).ToArray());
+        }
+
+        /// <summary>
         /// Пакеты сжатых данных, как их отдает сканер: строки windows-1251 в байтах
         /// </summary>
         public static byte[][] ScanPackets(IEnumerable<byte[]> images)

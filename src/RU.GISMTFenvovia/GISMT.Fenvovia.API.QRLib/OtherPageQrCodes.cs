@@ -57,7 +57,7 @@ namespace QRLib
             EclRanges eclRanges = null;
             QrCodeInfo newInfo = qrCodeData.Clone();
             newInfo.Data = data;
-            Contracts.ZipType? newArc = null;
+            Contracts.ZipType? newArc = arc;
 
             if (_reserve!=null)
             {
@@ -288,7 +288,7 @@ namespace QRLib
                                 xMain.Add(rs);
                                 qrCodeData2.Data = xMain.ToString();
 
-                                arc = getBestArc(qrCodeData2.Data, out data);
+                                Contracts.ZipType arc2 = getBestArc(qrCodeData2.Data, out data);
                                 qrCodeData2.Data = data;
 
                                 EclRanges eclRanges2 = checkIsInSize(qrCodeData2, new int[] { MTConsts.OTHER_PAGE_QR_SIZE_1 }, exceptEcl);
@@ -298,6 +298,7 @@ namespace QRLib
                                     if (eclRanges2.ErrCorrLevel != ErrorCorrectionLevelExternal.L)
                                     {
                                         eclRanges = eclRanges2;
+                                        arc = arc2;
                                         ReserveData.LastStoredPropertyIndex = tryIndex;
                                         qrCode_withArc = qrCodeData2;
                                     }
@@ -363,7 +364,7 @@ namespace QRLib
                                     xMain.Add(rs);
                                     qrCodeData2.Data = xMain.ToString();
 
-                                    arc = getBestArc(qrCodeData2.Data, out data);
+                                    Contracts.ZipType arc2 = getBestArc(qrCodeData2.Data, out data);
                                     qrCodeData2.Data = data;
 
                                     EclRanges eclRanges2 = checkIsInSize(qrCodeData2, new int[] { MTConsts.OTHER_PAGE_QR_SIZE_1, MTConsts.OTHER_PAGE_QR_SIZE_2 }, exceptEcl);
@@ -373,6 +374,7 @@ namespace QRLib
                                         if (eclRanges2.ErrCorrLevel != ErrorCorrectionLevelExternal.L)
                                         {
                                             eclRanges = eclRanges2;
+                                            arc = arc2;
                                             ReserveData.LastStoredPropertyIndex = tryIndex;
                                             qrCode_withArc = qrCodeData2;
                                         }

@@ -529,11 +529,13 @@ namespace QRLib.Data
             QrCodeInfo res = null;
             foreach (var eclRange in _eclRanges.Where(a => a.ErrCorrLevel != ErrorCorrectionLevelExternal.None).ToList())
             {
-                var newRes = getQrString(mainQrCodeInfo, eclRange, matrixSize, out arc);
+                Contracts.ZipType newArc;
+                var newRes = getQrString(mainQrCodeInfo, eclRange, matrixSize, out newArc);
                 if (newRes == null)
                     break;
                 ranges = eclRange;
                 res = newRes;
+                arc = newArc;
             }
             return res;
         }
@@ -548,12 +550,13 @@ namespace QRLib.Data
             {
                 var root = GetXElement(priority).ToString();
                 string prefix;
-                arc = getBestArc(root, out prefix);
+                var curArc = getBestArc(root, out prefix);
                 curQrCode.Data = prefix;
-                var pref = new QrCodePrefix(curQrCode, arc, 1, 1);
+                var pref = new QrCodePrefix(curQrCode, curArc, 1, 1);
                 if (range.BytesTo <= pref.QrCodeString.Length)
                     break;
                 res = curQrCode.Clone();
+                arc = curArc;
             }
             return res;
         }
