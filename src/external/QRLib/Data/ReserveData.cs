@@ -159,8 +159,7 @@ namespace QRLib.Data
             }
             set
             {
-                if (value != null)
-                    ItemsCollection[SPECIFIC_TYPE] = value.ToString();
+                ItemsCollection[SPECIFIC_TYPE] = value != null ? value.ToString() : null;
                 RaisePropertyChanged("SpecificType");
             }
         }
@@ -255,8 +254,7 @@ namespace QRLib.Data
             }
             set
             {
-                if (value != null)
-                    ItemsCollection[COST_TYPE] = value.ToString();
+                ItemsCollection[COST_TYPE] = value != null ? value.ToString() : null;
                 RaisePropertyChanged("CostType");
             }
         }
@@ -450,8 +448,7 @@ namespace QRLib.Data
 
         private void setDateValue(DateTime? v, string name)
         {
-            if (v != null)
-                ItemsCollection[name] = v.Value.ToString(DATETIME_FORMAT);
+            ItemsCollection[name] = v != null ? v.Value.ToString(DATETIME_FORMAT) : null;
         }
 
         /// <summary>
