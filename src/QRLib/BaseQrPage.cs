@@ -151,7 +151,7 @@ namespace QRLib
                 QRCode matrixObj = ZXing.QrCode.Internal.Encoder.encode(data, __errQrCodeLevel[errCorrLevel], enOption.Hints);
                 matrixSize = (byte) (matrixObj.Matrix.Array.GetUpperBound(0) + 1);
                 
-                var bitMap = drawObj.Write(data);
+                using (var bitMap = drawObj.Write(data))
                 using (var ms = new MemoryStream())
                 {
                     bitMap.Save(ms, outImageFormat);

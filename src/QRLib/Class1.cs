@@ -1280,8 +1280,7 @@ namespace QRLib
                 barcodeWriter.Format = format;
                 barcodeWriter.Options = encodingOptions;
 
-                Bitmap qrCode = barcodeWriter.Write(data);
-
+                using (Bitmap qrCode = barcodeWriter.Write(data))
                 using (MemoryStream ms = new MemoryStream())
                 {
                     qrCode.Save(ms, outImageFormat);
@@ -1313,8 +1312,7 @@ namespace QRLib
                 QRCode res = ZXing.QrCode.Internal.Encoder.encode(data, __errQrCodeLevel[errCorrLevel], encodingOptions.Hints);
                 matrixSize = (byte)(res.Matrix.Array.GetUpperBound(0) + 1);
 
-                Bitmap qrCode = barcodeWriter.Write(data);            
-
+                using (Bitmap qrCode = barcodeWriter.Write(data))
                 using (MemoryStream ms = new MemoryStream())
                 {
                     qrCode.Save(ms, outImageFormat);
