@@ -325,7 +325,7 @@ namespace QRLib
 
             List<ZipPacketResponced> toUnzipGroupList = (from a in toUnzipList
                                                          select a.Key).Distinct().ToList().
-                Select(a => new { key = a, item = toUnzipList.First(a1 => a1.Key == a) }).Select(a => a.item).ToList();
+                Select(a => toUnzipList.First(a1 => a1.Key == a)).ToList();
 
 
             using (MemoryStream ms = new MemoryStream())
@@ -340,15 +340,12 @@ namespace QRLib
 
         private int getZipCompressedQrCodesUniqCount(string data, Guid docId, int qrCodeCount, out ErrorCorrectionLevelExternal ecl, out int compressedSize, int imgSize, ZipType zipType)
         {
-            List<byte[]> res = new List<byte[]>();
-
             ecl = ErrorCorrectionLevelExternal.L;
             compressedSize = 0;
 
             Encoding encoding = EncodeHelper.GetEncoding();
-            string arcted = this.GetZIP(zipType).ZipString(data);
-            int zippedDataLen = arcted.Length;
-            compressedSize = zippedDataLen;
+            string zippedData = this.GetZIP(zipType).ZipString(data);
+            compressedSize = zippedData.Length;
             byte totalPackets = 0;
             foreach (var eclRange in __eclRanges)
             {   
@@ -364,8 +361,8 @@ namespace QRLib
                 };
 
 
-                var List146 = evenMatrixDataRanges(arcted, createPart, matrix85Ranges, ref packetNum);
-                totalPackets = (byte)List146.Length;
+                var parts = evenMatrixDataRanges(zippedData, createPart, matrix85Ranges, ref packetNum);
+                totalPackets = (byte)parts.Length;
                 packetNum = 0;
 
                 if (totalPackets <= qrCodeCount)
@@ -385,9 +382,8 @@ namespace QRLib
             uniqCount = 0;
 
             Encoding encoding = EncodeHelper.GetEncoding();
-            string arcted = this.GetZIP(zipType).ZipString(data);
-            int zippedDataLen = arcted.Length;
-            compressedSize = zippedDataLen;
+            string zippedData = this.GetZIP(zipType).ZipString(data);
+            compressedSize = zippedData.Length;
             foreach (var eclRange in __eclRanges)
             {   
                 ecl = eclRange.ErrCorrLevel;
@@ -403,8 +399,8 @@ namespace QRLib
                 };
 
 
-                var List146 = evenMatrixDataRanges(arcted, createPart, matrix85Ranges, ref packetNum);
-                totalPackets = (byte)List146.Length;
+                var parts = evenMatrixDataRanges(zippedData, createPart, matrix85Ranges, ref packetNum);
+                totalPackets = (byte)parts.Length;
                 packetNum = 0;
 
                 if (totalPackets <= qrCodeCount)
@@ -414,9 +410,9 @@ namespace QRLib
                         string docIdStr = encoding.GetString(docIdBytes);
                         return string.Format("{0}{1:D2}{2:D2}", docIdStr, packetNum++, totalPackets);
                     };
-                    List146 = evenMatrixDataRanges(arcted, createPart, matrix85Ranges, ref packetNum);
+                    parts = evenMatrixDataRanges(zippedData, createPart, matrix85Ranges, ref packetNum);
 
-                    foreach (var s in List146)
+                    foreach (var s in parts)
                     {
                         var imageBytes = this.getCodeByteArray(BarcodeFormat.QR_CODE, s, imgSize, imgSize, ImageFormat.Bmp, eclRange.ErrCorrLevel);
                         res.Add(imageBytes);
@@ -854,8 +850,6 @@ namespace QRLib
             List<byte[]> res = new List<byte[]>();
             size1 = 0;
             size2 = 0;
-            byte size1_, size2_;
-            size1_ = size2_ = 0;
 
 
             string encodedData;
@@ -885,20 +879,20 @@ namespace QRLib
                 {
                     imageSize = 170;
                 }
-                var imageBytes = this.getCodeByteArray(BarcodeFormat.QR_CODE, encodedData, imageSize, imageSize, ImageFormat.Bmp, clOut, out size1_);
+                var imageBytes = this.getCodeByteArray(BarcodeFormat.QR_CODE, encodedData, imageSize, imageSize, ImageFormat.Bmp, clOut, out size1);
                 res.Add(imageBytes);
 
                 byte[] clone = new byte[imageBytes.Length];
                 imageBytes.CopyTo(clone, 0);
                 res.Add(clone);
 
-                size1 = size2 = size1_;
+                size2 = size1;
             }
             else
             {
 
-                string str_ = this.addPrefixToQrData(qrCodeData, zipType, encodedData.Substring(0, len1), 1, 2);
-                string str__ = this.addPrefixToQrData(qrCodeData,  zipType, encodedData.Substring(len1, len2), 2, 2);
+                string str1 = this.addPrefixToQrData(qrCodeData, zipType, encodedData.Substring(0, len1), 1, 2);
+                string str2 = this.addPrefixToQrData(qrCodeData,  zipType, encodedData.Substring(len1, len2), 2, 2);
 
                 int iSZ = 170 / eclRange1.MatrixSize;
                 var imageSize = (byte)(eclRange1.MatrixSize * iSZ);
@@ -906,9 +900,8 @@ namespace QRLib
                 {
                     imageSize = 170;
                 }
-                var imageBytes1 = this.getCodeByteArray(BarcodeFormat.QR_CODE, str_, imageSize, imageSize, ImageFormat.Bmp, clOut, out size1_);
+                var imageBytes1 = this.getCodeByteArray(BarcodeFormat.QR_CODE, str1, imageSize, imageSize, ImageFormat.Bmp, clOut, out size1);
                 res.Add(imageBytes1);
-                size1 = size1_;
 
                 iSZ = 170 / eclRange2.MatrixSize;
                 imageSize = (byte)(eclRange2.MatrixSize * iSZ);
@@ -916,10 +909,9 @@ namespace QRLib
                 {
                     imageSize = 170;
                 }
-                var imageBytes2 = this.getCodeByteArray(BarcodeFormat.QR_CODE, str__, imageSize, imageSize, ImageFormat.Bmp, clOut, out size2_);
+                var imageBytes2 = this.getCodeByteArray(BarcodeFormat.QR_CODE, str2, imageSize, imageSize, ImageFormat.Bmp, clOut, out size2);
 
                 res.Add(imageBytes2);
-                size2 = size2_;
             }
 
             return res;
@@ -1150,9 +1142,9 @@ namespace QRLib
             }
 
             
-            EclRanges eclRanges143 = __eclRanges.Single(a => a.ErrCorrLevel == ecl);
+            EclRanges eclRanges = __eclRanges.Single(a => a.ErrCorrLevel == ecl);
             int len = encodedData.Length;
-            EclRange eclRange = eclRanges143.RangeList.Single(a => a.BytesFrom <= len && a.BytesTo >= len);
+            EclRange eclRange = eclRanges.RangeList.Single(a => a.BytesFrom <= len && a.BytesTo >= len);
 
             int iSZ = 138 / eclRange.MatrixSize;
             int imageSize = eclRange.MatrixSize * iSZ;
@@ -1162,7 +1154,7 @@ namespace QRLib
             }
 
 
-            return getCodeByteArray(BarcodeFormat.QR_CODE, encodedData, imageSize, imageSize, ImageFormat.Bmp, eclRanges143.ErrCorrLevel);
+            return getCodeByteArray(BarcodeFormat.QR_CODE, encodedData, imageSize, imageSize, ImageFormat.Bmp, eclRanges.ErrCorrLevel);
         }
 
         /// <summary>
@@ -1258,8 +1250,8 @@ namespace QRLib
         /// <returns></returns>
         private string addPrefixToQrData(QrCodeInfo qrCodeData, ZipType zipType, string encodedData, byte num, byte cnt)
         {
-            QrCodePrefix qrCodePrefix143 = new QrCodePrefix(qrCodeData, zipType, num, cnt);
-            encodedData = string.Format("{0}{1}", qrCodePrefix143.ToString(), encodedData);
+            QrCodePrefix qrCodePrefix = new QrCodePrefix(qrCodeData, zipType, num, cnt);
+            encodedData = string.Format("{0}{1}", qrCodePrefix.ToString(), encodedData);
             return encodedData;
         }
 
