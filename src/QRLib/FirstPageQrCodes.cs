@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Linq;
 using ZXing;
+using Encoder.QrEncoder.Encoder;
 
 namespace QRLib
 {
@@ -21,7 +22,7 @@ namespace QRLib
             {
                 if (_matrixSizes == null)
                 {
-                    _matrixSizes = new[] { 69, 85, 85 };
+                    _matrixSizes = new int[] { MATRIX_SIZE_69, MATRIX_SIZE_85, MATRIX_SIZE_85 };
                 }
                 return _matrixSizes;
             }
@@ -81,7 +82,7 @@ namespace QRLib
                         imgBytes.Add(qrCodeImgBytes);
                     }
 
-                    var range85 = eclRange.RangeList.Single(a => a.MatrixSize == 85);
+                    var range85 = eclRange.RangeList.Single(a => a.MatrixSize == MATRIX_SIZE_85);
 
                     if (range85.BytesTo >= (codeInfo.Data.Length + fakePrefixLength))
                     {
@@ -121,7 +122,7 @@ namespace QRLib
             {
                 throw new InvalidOperationException("Проверка показала, что данные могут поместиться в 3 qr-кода, но уровень коррекции ошибок получить не удалось.");
             }
-            var range69 = eclRange.RangeList.Single(a => a.MatrixSize == 69);
+            var range69 = eclRange.RangeList.Single(a => a.MatrixSize == MATRIX_SIZE_69);
 
             var strIndex = 0;
             var strLen = range69.BytesTo - fakePrefixLen;
@@ -180,18 +181,18 @@ namespace QRLib
             if (version.Major == 0
                     && version.Minor == 0
                     && version.Build == 0
-                    && version.Revision == 37)
+                    && version.Revision == MTConsts.LAST_BUILD_USING_VERS37)
             {
                 isV1 = false;
             }
             else
             {
-                isV1 = version.Build < 1;
+                isV1 = version.Build < MTConsts.VERSION_FIRST_DOT;
             }
             if (isV1)
             {
-                QrUtils qrUtils0 = new QrUtils();
-                return qrUtils0.ParseFirstPageQrCodesComplex(datas);
+                QrUtils qrUtils = new QrUtils();
+                return qrUtils.ParseFirstPageQrCodesComplex(datas);
             }
             var complex = new QrCodeComplexContainer();
             {

@@ -799,12 +799,12 @@ namespace QRLib
             var eclRange = eclRanges.RangeList.SingleOrDefault(a => a.BytesFrom <= dataLen && a.BytesTo >= dataLen);
             if (eclRange == null) return false;
 
-            if (eclRange.MatrixSize <= 85)
+            if (eclRange.MatrixSize <= MATRIX_SIZE_85)
             {
                 eclRange = eclRanges.RangeList.SingleOrDefault(a => a.BytesFrom <= (dataLen + fakePrefixLen) && a.BytesTo >= (dataLen + fakePrefixLen));
                 eclRange1 = eclRange;
 
-                if (eclRange.MatrixSize < 85)
+                if (eclRange.MatrixSize < MATRIX_SIZE_85)
                 {
                     len1 = dataLen;
                     len2 = 0;
@@ -828,7 +828,7 @@ namespace QRLib
             eclRange1 = eclRanges.RangeList.SingleOrDefault(a => a.BytesFrom <= (len_1_ + fakePrefixLen) && a.BytesTo >= (len_1_ + fakePrefixLen));
             eclRange2 = eclRanges.RangeList.SingleOrDefault(a => a.BytesFrom <= (len_2_ + fakePrefixLen) && a.BytesTo >= (len_2_ + fakePrefixLen));
 
-            bool res = eclRange1.MatrixSize <= 85 && eclRange2.MatrixSize <= 85;
+            bool res = eclRange1.MatrixSize <= MATRIX_SIZE_85 && eclRange2.MatrixSize <= MATRIX_SIZE_85;
             if (!res)
             {
                 len2 = len1 = 0;
