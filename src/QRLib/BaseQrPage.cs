@@ -6,7 +6,6 @@ using System.Linq;
 using ZXing;
 using ZXing.Common;
 using ZXing.QrCode.Internal;
-using Encoder2 = Encoder.EncodeHelper;
 
 namespace QRLib
 {
@@ -96,8 +95,8 @@ namespace QRLib
             
             ArcDict = new Dictionary<ZipType, iZipApi>()
                         {
-                            {ZipType.GZip, new GZip.GZipArc(Encoder2.GetEncoding(), false)},
-                            {ZipType.Encode, new Encoder2()},
+                            {ZipType.GZip, new GZip.GZipArc(Encoder.EncodeHelper.GetEncoding(), false)},
+                            {ZipType.Encode, new Encoder.EncodeHelper()},
                             {ZipType.EncodeGZip, new Encoder.EncoderGZip()}
                         };
 
@@ -170,9 +169,9 @@ namespace QRLib
         protected ZipType getBestArc(string data, out string encodedData)
         {
             encodedData = data;
-            int minLengt = encodedData.Length;
-            var str = encodedData;
-            var retV = ZipType.Encode;
+            int minLength = encodedData.Length;
+            var bestData = encodedData;
+            var bestArc = ZipType.Encode;
 
             foreach (var arc in ArcDict)
             {
@@ -181,15 +180,15 @@ namespace QRLib
                     throw new InvalidOperationException("Строка содержит символы, которые являются управляющими для кодирования строки");
                 }
                 encodedData = arc.Value.ZipString(data);
-                if (encodedData.Length < minLengt)
+                if (encodedData.Length < minLength)
                 {
-                    minLengt = encodedData.Length;
-                    str = encodedData;
-                    retV = arc.Key;
+                    minLength = encodedData.Length;
+                    bestData = encodedData;
+                    bestArc = arc.Key;
                 }
             }
-            encodedData = str;
-            return retV;
+            encodedData = bestData;
+            return bestArc;
         }
 
         protected bool checkIsInSizeInEcl(QrCodeInfo qrCodeData, EclRanges eclRange, int[] sizes)
