@@ -65,7 +65,7 @@ namespace QRLib
                 {
                     QrCodeInfo qrCodeData2 = qrCodeData.Clone();
                     XElement xMain = XElement.Parse(qrCodeData2.Data);
-                    bool has_r = xMain.Element(ReserveData.ROOT_ELEMENT_NAME) != null;
+                    bool hasReserveElement = xMain.Element(ReserveData.ROOT_ELEMENT_NAME) != null;
                     XElement rs = _reserve.GetXElement(j);
                     xMain.Add(rs);
                     qrCodeData2.Data = xMain.ToString();
@@ -77,7 +77,7 @@ namespace QRLib
                     if (eclRanges == null)
                         break;
 
-                    if(has_r)
+                    if(hasReserveElement)
                     {
                         throw new InvalidOperationException(String.Format("В исходном XML уже существует элемент <{0}></{0}>. Повторное добавление этого элемента невозможно.", ReserveData.ROOT_ELEMENT_NAME));
                     }
@@ -154,7 +154,7 @@ namespace QRLib
             ErrorCorrectionLevelExternal[] exceptEcl = new ErrorCorrectionLevelExternal[] { ErrorCorrectionLevelExternal.L };
             if (_reserve != null && eclRanges.ErrCorrLevel!=ErrorCorrectionLevelExternal.L)
             {
-                List<int> triedIndcies = new List<int>();
+                List<int> triedIndices = new List<int>();
 
                 bool tryMore = true;
                 while (tryMore)
@@ -168,9 +168,9 @@ namespace QRLib
 
                     int tryIndex = ReserveData.LastStoredPropertyIndex + 1;
                     if (tryIndex > ReserveData.MAX_PRIORITY) tryIndex = 0;
-                    if (!triedIndcies.Contains(tryIndex))
+                    if (!triedIndices.Contains(tryIndex))
                     {
-                        triedIndcies.Add(tryIndex);
+                        triedIndices.Add(tryIndex);
                     }
                     else
                     {
@@ -179,7 +179,7 @@ namespace QRLib
 
                     if (tryMore)
                     {
-                        XElement rs = _reserve.GetXElementWithFixedNodes(triedIndcies.ToArray());
+                        XElement rs = _reserve.GetXElementWithFixedNodes(triedIndices.ToArray());
                         xMain.Add(rs);
                         qrCodeData2.Data = xMain.ToString();
 
@@ -260,7 +260,7 @@ namespace QRLib
                     else
                     {
                         bool tryMore = true;
-                        List<int> triedIndcies = new List<int>();
+                        List<int> triedIndices = new List<int>();
 
                         while (tryMore)
                         {
@@ -273,9 +273,9 @@ namespace QRLib
 
                             int tryIndex = ReserveData.LastStoredPropertyIndex + 1;
                             if (tryIndex > ReserveData.MAX_PRIORITY) tryIndex = 0;
-                            if (!triedIndcies.Contains(tryIndex))
+                            if (!triedIndices.Contains(tryIndex))
                             {
-                                triedIndcies.Add(tryIndex);
+                                triedIndices.Add(tryIndex);
                             }
                             else
                             {
@@ -284,7 +284,7 @@ namespace QRLib
 
                             if (tryMore)
                             {
-                                XElement rs = _reserve.GetXElementWithFixedNodes(triedIndcies.ToArray());
+                                XElement rs = _reserve.GetXElementWithFixedNodes(triedIndices.ToArray());
                                 xMain.Add(rs);
                                 qrCodeData2.Data = xMain.ToString();
 
@@ -336,7 +336,7 @@ namespace QRLib
                         else
                         {
                             bool tryMore = true;
-                            List<int> triedIndcies = new List<int>();
+                            List<int> triedIndices = new List<int>();
 
                             while (tryMore)
                             {
@@ -349,9 +349,9 @@ namespace QRLib
 
                                 int tryIndex = ReserveData.LastStoredPropertyIndex + 1;
                                 if (tryIndex > ReserveData.MAX_PRIORITY) tryIndex = 0;
-                                if (!triedIndcies.Contains(tryIndex))
+                                if (!triedIndices.Contains(tryIndex))
                                 {
-                                    triedIndcies.Add(tryIndex);
+                                    triedIndices.Add(tryIndex);
                                 }
                                 else
                                 {
@@ -360,7 +360,7 @@ namespace QRLib
 
                                 if (tryMore)
                                 {
-                                    XElement rs = _reserve.GetXElementWithFixedNodes(triedIndcies.ToArray());
+                                    XElement rs = _reserve.GetXElementWithFixedNodes(triedIndices.ToArray());
                                     xMain.Add(rs);
                                     qrCodeData2.Data = xMain.ToString();
 

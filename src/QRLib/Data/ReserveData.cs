@@ -546,11 +546,11 @@ namespace QRLib.Data
             foreach (var priority in _priority.Values)
             {
                 var root = GetXElement(priority).ToString();
-                string prefix;
-                var curArc = getBestArc(root, out prefix);
-                curQrCode.Data = prefix;
-                var pref = new QrCodePrefix(curQrCode, curArc, 1, 1);
-                if (range.BytesTo <= pref.QrCodeString.Length)
+                string encodedData;
+                var curArc = getBestArc(root, out encodedData);
+                curQrCode.Data = encodedData;
+                var qrCodePrefix = new QrCodePrefix(curQrCode, curArc, 1, 1);
+                if (range.BytesTo <= qrCodePrefix.QrCodeString.Length)
                     break;
                 res = curQrCode.Clone();
                 arc = curArc;
