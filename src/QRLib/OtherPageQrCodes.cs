@@ -10,7 +10,7 @@ using System.Xml.Linq;
 namespace QRLib
 {
     /// <summary>
-    /// Объекты, где код нельзя разместить напрямую на изделии (одежда, обувь и т.д.)
+    /// Qr-коды страницы справки, кроме титульного листа: два кода 85х85
     /// </summary>
     public class OtherPageQrCodes : BaseQrPage
     {
@@ -432,7 +432,7 @@ namespace QRLib
         }
 
         /// <summary>
-        /// Разобрать коды, введенные устройством для определенного типа групповой упаковки
+        /// Разобрать коды страницы, введенные устройством
         /// </summary>
         /// <param name="datas"></param>
         /// <returns></returns>

@@ -5,7 +5,7 @@ using Encoder;
 namespace QRLib.Data
 {
     /// <summary>
-    ///     Пакет для задачи формирования видеоотчета
+    ///     Пакет сжатых данных из qr-кода
     /// </summary>
     public class ZipPacketResponced
     {
