@@ -565,7 +565,7 @@ namespace QRLib
                 cnt = 1;
             }
 
-            int iSZ;
+            int scale;
             byte size1_, size2_, size3_;
             Func<byte, byte> pushInQr1 = count =>
             {
@@ -574,8 +574,8 @@ namespace QRLib
                 qrCodeDataClone.Data = str;
                 str = this.addPrefixToQrData(qrCodeDataClone, zipType_, str, 1, cnt);
 
-                iSZ = 138 / eclRange1.MatrixSize;
-                var imageSize = (byte)(eclRange1.MatrixSize * iSZ);
+                scale = 138 / eclRange1.MatrixSize;
+                var imageSize = (byte)(eclRange1.MatrixSize * scale);
                 if (imageSize > 138)
                 {
                     imageSize = 138;
@@ -597,8 +597,8 @@ namespace QRLib
                 qrCodeDataClone.Data = str;
                 str = this.addPrefixToQrData(qrCodeDataClone, zipType_, str, 2, cnt);
 
-                iSZ = 170 / eclRange2.MatrixSize;
-                var imageSize = (byte)(eclRange2.MatrixSize * iSZ);
+                scale = 170 / eclRange2.MatrixSize;
+                var imageSize = (byte)(eclRange2.MatrixSize * scale);
                 if (imageSize > 170)
                 {
                     imageSize = 170;
@@ -620,8 +620,8 @@ namespace QRLib
                 qrCodeDataClone.Data = str;
                 str = this.addPrefixToQrData(qrCodeDataClone, zipType_, str, 3, cnt);
 
-                iSZ = 170 / eclRange3.MatrixSize;
-                var imageSize = (byte)(eclRange3.MatrixSize * iSZ);
+                scale = 170 / eclRange3.MatrixSize;
+                var imageSize = (byte)(eclRange3.MatrixSize * scale);
                 if (imageSize > 170)
                 {
                     imageSize = 170;
@@ -873,8 +873,8 @@ namespace QRLib
                 encodedData = this.addPrefixToQrData(qrCodeData, zipType, encodedData, 1, 1);
 
 
-                int iSZ = 170 / eclRange1.MatrixSize;
-                var imageSize = (byte)(eclRange1.MatrixSize * iSZ);
+                int scale = 170 / eclRange1.MatrixSize;
+                var imageSize = (byte)(eclRange1.MatrixSize * scale);
                 if (imageSize > 170)
                 {
                     imageSize = 170;
@@ -894,8 +894,8 @@ namespace QRLib
                 string str1 = this.addPrefixToQrData(qrCodeData, zipType, encodedData.Substring(0, len1), 1, 2);
                 string str2 = this.addPrefixToQrData(qrCodeData,  zipType, encodedData.Substring(len1, len2), 2, 2);
 
-                int iSZ = 170 / eclRange1.MatrixSize;
-                var imageSize = (byte)(eclRange1.MatrixSize * iSZ);
+                int scale = 170 / eclRange1.MatrixSize;
+                var imageSize = (byte)(eclRange1.MatrixSize * scale);
                 if (imageSize > 170)
                 {
                     imageSize = 170;
@@ -903,8 +903,8 @@ namespace QRLib
                 var imageBytes1 = this.getCodeByteArray(BarcodeFormat.QR_CODE, str1, imageSize, imageSize, ImageFormat.Bmp, clOut, out size1);
                 res.Add(imageBytes1);
 
-                iSZ = 170 / eclRange2.MatrixSize;
-                imageSize = (byte)(eclRange2.MatrixSize * iSZ);
+                scale = 170 / eclRange2.MatrixSize;
+                imageSize = (byte)(eclRange2.MatrixSize * scale);
                 if (imageSize > 170)
                 {
                     imageSize = 170;
@@ -1146,8 +1146,8 @@ namespace QRLib
             int len = encodedData.Length;
             EclRange eclRange = eclRanges.RangeList.Single(a => a.BytesFrom <= len && a.BytesTo >= len);
 
-            int iSZ = 138 / eclRange.MatrixSize;
-            int imageSize = eclRange.MatrixSize * iSZ;
+            int scale = 138 / eclRange.MatrixSize;
+            int imageSize = eclRange.MatrixSize * scale;
             if (imageSize > 138)
             {
                 imageSize = 138;
